@@ -253,7 +253,7 @@ internal static class Installieren
             if (!string.IsNullOrEmpty(sumSoll))
             {
                 string sum;
-                await using (var f = File.OpenRead(zip))
+                using (var f = File.OpenRead(zip))
                     sum = Convert.ToHexString(await SHA256.HashDataAsync(f));
                 if (!sum.Equals(sumSoll, StringComparison.OrdinalIgnoreCase))
                 {
