@@ -33,15 +33,26 @@ internal static class Programm
         catch (Exception e) { Protokoll.Schreiben("Öffnen " + ziel + ": " + e.Message); }
     }
 
+    /// <summary>
+    /// Costura bindet die eingebetteten Bibliotheken ein, sobald Code dieser Datei läuft; unter mono-service
+    /// wird Main vorher übersetzt, darum stehen die Starts in einer eigenen Methode.
+    /// </summary>
     [STAThread]
-    static void Main(string[] args)
+    static void Main(string[] args) => Starten(args);
+
+    static void Starten(string[] args)
     {
+        // Der Dienst läuft ohne Oberfläche.
+        if (args.FirstOrDefault() == "--dienst")
+        {
+            ServiceBase.Run(new Dienst());
+            return;
+        }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         switch (args.FirstOrDefault())
         {
             case "--tray": Tray.Starten(); break;
-            case "--dienst": ServiceBase.Run(new Dienst()); break;
             case "--entfernen": Installieren.Entfernen(args.Contains("--still")); break;
             case "--oeffnen": Oeffnen(Konfig.Laden().Adresse); break;
             case "--logos":
