@@ -29,7 +29,11 @@ internal static class Programm
     /// <summary>Öffnet Adresse, Datei oder Ordner mit dem zuständigen Programm.</summary>
     public static void Oeffnen(string ziel)
     {
-        try { Process.Start(new ProcessStartInfo(ziel) { UseShellExecute = true }); }
+        // Mono öffnet mit UseShellExecute nichts; dort übernimmt das xdg-open.
+        var start = Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", "\"" + ziel + "\"") { UseShellExecute = false }
+            : new ProcessStartInfo(ziel) { UseShellExecute = true };
+        try { Process.Start(start); }
         catch (Exception e) { Protokoll.Schreiben("Öffnen " + ziel + ": " + e.Message); }
     }
 

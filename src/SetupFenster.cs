@@ -144,9 +144,9 @@ namespace RalvaTec
             catch (Exception f)
             {
                 Protokoll.Schreiben($"Einrichtung {art}: {f}");
-                // The inner exception's message is shown when there is one; the full exception
-                // goes to the log file.
-                Senden(new { id, ok = false, fehler = f.InnerException?.Message ?? f.Message });
+                // The message is shown (a wrapping exception already names its cause); the full
+                // exception goes to the log file.
+                Senden(new { id, ok = false, fehler = f.Message });
             }
         }
 
