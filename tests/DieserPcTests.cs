@@ -65,6 +65,38 @@ public class DieserPcTests(Installation i)
     }
 
     [Fact]
+    public async Task Tray_Menue()
+    {
+        static void Waehlen(int runter) => Umgebung.Befehl("x=$(xdotool getdisplaygeometry | cut -d' ' -f1); xdotool mousemove $((x - 13)) 13 click 3; " +
+            $"sleep 1; for i in $(seq {runter}); do xdotool key Down; done; xdotool key Return");
+        int Starts() => File.ReadAllLines(Protokoll.Datei).Count(z => z.EndsWith($"Server auf Port {i.Port}: {i.Ordner}/web"));
+
+        Waehlen(1);
+        Umgebung.Geoeffnet(i.Adresse);
+        Waehlen(4);
+        Umgebung.Geoeffnet(Konfig.Logoordner);
+        Waehlen(5);
+        Umgebung.Geoeffnet(Protokoll.Datei);
+
+        var zeile = i.Tray!.StandardOutput.ReadLineAsync();
+        Waehlen(6);
+        Assert.True(zeile.Wait(30000));
+        Assert.StartsWith("200 https://setup.lanvedor-radio/index.html", zeile.Result);
+        i.Tray.StandardInput.WriteLine("{\"id\":1,\"m\":\"beenden\"}");
+
+        var vorher = Starts();
+        Waehlen(3);
+        Thread.Sleep(2000);
+        Assert.Equal(vorher + 1, Starts());
+        Assert.Contains("\"ok\":true", await Umgebung.Holen(i.Adresse + "status.php"));
+
+        Waehlen(7);
+        Thread.Sleep(2000);
+        Umgebung.Befehl("xdotool key Escape");
+        Assert.False(i.Tray.WaitForExit(2000));
+    }
+
+    [Fact]
     public async Task Server_CGI()
     {
         File.WriteAllText(Path.Combine(i.Ordner, "web", "probe.php"),
