@@ -64,6 +64,9 @@ public class DieserPcTests(Installation i)
         Assert.Contains("LANVEDOR Radio 4.2.0", await Umgebung.Holen(i.Adresse));
     }
 
+    /// <summary>Beantwortet die Rückfrage (ein Fenster namens RalvaTec) mit Nein.</summary>
+    const string Nein = "xdotool search --sync --name '^RalvaTec$' windowfocus --sync; xdotool key Escape";
+
     [Fact]
     public async Task Tray_Menue()
     {
@@ -91,8 +94,7 @@ public class DieserPcTests(Installation i)
         Assert.Contains("\"ok\":true", await Umgebung.Holen(i.Adresse + "status.php"));
 
         Waehlen(7);
-        Thread.Sleep(2000);
-        Umgebung.Befehl("xdotool key Escape");
+        Umgebung.Befehl(Nein);
         Assert.False(i.Tray.WaitForExit(2000));
     }
 
@@ -222,8 +224,7 @@ public class DieserPcTests(Installation i)
 
         // Mit Rückfrage, die mit Nein beantwortet wird: nichts geschieht.
         var frage = Umgebung.Mono(exe, "--entfernen");
-        Thread.Sleep(4000);
-        Umgebung.Befehl("xdotool key Escape");
+        Umgebung.Befehl(Nein);
         Assert.True(frage.WaitForExit(20000));
         Assert.True(File.Exists(datei));
         Assert.True(Directory.Exists(Umgebung.Registry + "uninstall/ralvatec"));

@@ -53,10 +53,11 @@ public class FensterTests
     {
         using var f = new Fenster();
         var ordner = Umgebung.NeuerOrdner();
-        new Thread(() => { Thread.Sleep(4000); Umgebung.Befehl("xdotool key Return"); }).Start();
+        new Thread(() => Umgebung.Befehl("xdotool search --sync --name 'Browse For Folder' windowfocus --sync; xdotool key Return")).Start();
         Assert.Equal(ordner, (string)f.Ok("ordnerWaehlen", new { start = ordner })["pfad"]!);
 
-        new Thread(() => { Thread.Sleep(4000); Umgebung.Befehl($"xdotool type --delay 30 {Umgebung.Schluessel}; xdotool key Return"); }).Start();
+        new Thread(() => Umgebung.Befehl("xdotool search --sync --name 'SSH-Schl' windowfocus --sync; " +
+            $"xdotool type --delay 30 {Umgebung.Schluessel}; xdotool key Return")).Start();
         Assert.Equal(Umgebung.Schluessel, (string)f.Ok("dateiWaehlen")["pfad"]!);
     }
 
