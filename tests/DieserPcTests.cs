@@ -220,7 +220,12 @@ public class DieserPcTests(Installation i)
         });
         var datei = Path.Combine(Konfig.Datenordner, "cloud.json");
         File.WriteAllText(datei, $"{{\"basis\":\"http://127.0.0.1:{port}/\",\"modul_schluessel\":\"mod-123\"}}");
-        var exe = Path.Combine(i.Ordner, "RalvaTec.exe");
+        // Entfernt wird eine Kopie der Einrichtung, so bleibt der Ordner der anderen Tests.
+        var ordner = Umgebung.NeuerOrdner();
+        Umgebung.Befehl($"cp -a {i.Ordner}/. {ordner}");
+        using (var u = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\RalvaTec"))
+            u.SetValue("InstallLocation", ordner);
+        var exe = Path.Combine(ordner, "RalvaTec.exe");
 
         // Mit Rückfrage, die mit Nein beantwortet wird: nichts geschieht.
         var frage = Umgebung.Mono(exe, "--entfernen");
@@ -229,7 +234,9 @@ public class DieserPcTests(Installation i)
         Assert.True(File.Exists(datei));
         Assert.True(Directory.Exists(Umgebung.Registry + "uninstall/ralvatec"));
 
-        Umgebung.Mono(exe, "--entfernen --still").WaitForExit(60000);
+        var still = Umgebung.Mono(exe, "--entfernen --still");
+        Assert.True(still.WaitForExit(60000));
+        Assert.Equal(0, still.ExitCode);
         Assert.True(anfrage.Wait(1000));
         Assert.Equal("DELETE /api/kern/verknuepfen mod-123", anfrage.Result);
         cloud.Stop();
@@ -237,5 +244,7 @@ public class DieserPcTests(Installation i)
         Assert.True(Directory.Exists(Konfig.Datenordner));
         Assert.False(Directory.Exists(Umgebung.Registry + "uninstall/ralvatec"));
         Assert.DoesNotContain("RalvaTec", File.ReadAllText(Umgebung.Registry + "run/values.xml"));
+        Thread.Sleep(5000);
+        Assert.False(Directory.Exists(ordner));
     }
 }
