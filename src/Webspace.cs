@@ -71,7 +71,7 @@ internal static class Webspace
                 Config =
                 {
                     EncryptionMode = FtpEncryptionMode.Auto,
-                    ValidateAnyCertificate = true,   // Ionos FTPS nutzt manchmal ein eigenes Zertifikat
+                    ValidateAnyCertificate = false,  // nur Zertifikate, denen das System vertraut
                     ConnectTimeout = 20000, ReadTimeout = 60000,
                     DataConnectionType = FtpDataConnectionType.PASV
                 }
@@ -137,7 +137,9 @@ internal static class Webspace
         var namen = new HashSet<string>();
         for (TarEntry? e; (e = tar.GetNextEntry(false)) is not null;)
         {
-            var n = e.Name.TrimStart('.', '/').Split('/')[0];
+            var n = e.Name.TrimStart('.', '/');
+            if (n.StartsWith("glxradio-server/")) n = n["glxradio-server/".Length..];
+            n = n.Split('/')[0];
             if (n.Length > 0) namen.Add(n);
         }
         return namen.ToArray();
@@ -174,7 +176,7 @@ internal static class Webspace
             {
                 for (TarEntry? e; (e = tar.GetNextEntry()) is not null;)
                 {
-                    var n = e.Name.Replace('\\', '/').TrimStart('.').TrimStart('/');
+                    var n = e.Name.TrimStart('.', '/');
                     if (n.StartsWith("glxradio-server/")) n = n["glxradio-server/".Length..];
                     if (n.Length == 0) continue;
 

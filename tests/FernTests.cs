@@ -67,6 +67,7 @@ public class FernTests
         Assert.Equal(new[] { "kunde.html" }, d["fremd"]!.AsArray().Select(n => (string)n!));
 
         Assert.Contains("FTP-Anmeldung ging nicht", f.Fehler("webTesten", new { art = "ftp", host = Host, port = 2121, benutzer = Benutzer, passwort = "falsch" }));
+        Assert.Contains("certificate", f.Fehler("webTesten", new { art = "ftp", host = Host, port = 2122, benutzer = Benutzer, passwort = Passwort }), StringComparison.OrdinalIgnoreCase);
         Assert.Contains("In den Ordner /var/lib darf dieser Zugang nicht schreiben",
             f.Fehler("webTesten", new { host = Host, port = 2222, benutzer = Benutzer, passwort = Passwort, ordner = "/var/lib" }));
     }
