@@ -176,7 +176,7 @@ internal static class Webspace
             {
                 for (TarEntry? e; (e = tar.GetNextEntry()) is not null;)
                 {
-                    var n = e.Name.TrimStart('.', '/');
+                    var n = e.Name.Replace('\\', '/').TrimStart('.').TrimStart('/');
                     if (n.StartsWith("glxradio-server/")) n = n["glxradio-server/".Length..];
                     if (n.Length == 0) continue;
 
