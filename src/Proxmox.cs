@@ -164,13 +164,13 @@ namespace RalvaTec
                     // exit code through the same stream that is read line by line.
                     using var cmd = c.CreateCommand("bash " + tmp + "/proxmox-ct.sh 2>&1; echo \"__ENDE__$?\"");
                     cmd.CommandTimeout = TimeSpan.FromMinutes(40);
-                    var async = cmd.BeginExecute();
+                    var ausfuehrung = cmd.BeginExecute();
                     using var ausgabe = new StreamReader(cmd.OutputStream, Encoding.UTF8);
                     var fertig = -1;
-                    var zeit = 18;
+                    var fortschritt = 18;
                     // Keep reading until the command has finished and the stream is drained. A
                     // null line only means no data yet, so wait 150 ms and poll again.
-                    while (!async.IsCompleted || !ausgabe.EndOfStream)
+                    while (!ausfuehrung.IsCompleted || !ausgabe.EndOfStream)
                     {
                         var z = ausgabe.ReadLine();
                         if (z == null) { System.Threading.Thread.Sleep(150); continue; }
@@ -186,13 +186,13 @@ namespace RalvaTec
                                 // Each "== " section header advances progress by 6, capped at 96.
                                 // From 18 that gives 24, 30 and so on, so 100 is reserved for the
                                 // end.
-                                zeit = Math.Min(96, zeit + 6);
-                                schritt(zeit, z.Trim('=', ' '));
+                                fortschritt = Math.Min(96, fortschritt + 6);
+                                schritt(fortschritt, z.Trim('=', ' '));
                             }
                             log(z);
                         }
                     }
-                    cmd.EndExecute(async);
+                    cmd.EndExecute(ausfuehrung);
                     if (fertig != 0)
                         throw new Exception(Programm.T(
                             "Die Einrichtung auf Proxmox ist fehlgeschlagen (siehe Protokoll oben).",
