@@ -125,15 +125,15 @@ namespace RalvaTec
                     "portPruefen" => new { frei = Installieren.PortFrei(p?["port"]?.GetValue<int>() ?? 8425, Konfig.InstallierterOrdner()) },
                     "windows" => await Windows(p),
                     "sshTesten" => await System.Threading.Tasks.Task.Run<object>(() =>
-                        LinuxSsh.Testen(JsonSerializer.Deserialize<LinuxSsh.Zugang>(p, JO))),
+                        LinuxSsh.Testen(JsonSerializer.Deserialize<LinuxSsh.Zugang>(p, JsonOptionen))),
                     "linux" => await Linux(p),
                     "webTesten" => await System.Threading.Tasks.Task.Run<object>(() =>
-                        Webspace.Testen(JsonSerializer.Deserialize<Webspace.Zugang>(p, JO))),
-                    "webspace" => new { adresse = await Webspace.Installieren(JsonSerializer.Deserialize<Webspace.Zugang>(p, JO), Log, Schritt) },
+                        Webspace.Testen(JsonSerializer.Deserialize<Webspace.Zugang>(p, JsonOptionen))),
+                    "webspace" => new { adresse = await Webspace.Installieren(JsonSerializer.Deserialize<Webspace.Zugang>(p, JsonOptionen), Log, Schritt) },
                     "anleitung" => Anleitung(),
                     "pveTesten" => await System.Threading.Tasks.Task.Run<object>(() =>
-                        Proxmox.Testen(JsonSerializer.Deserialize<Proxmox.Plan>(p, JO))),
-                    "proxmox" => new { adresse = await Proxmox.Anlegen(JsonSerializer.Deserialize<Proxmox.Plan>(p, JO), Log, Schritt) },
+                        Proxmox.Testen(JsonSerializer.Deserialize<Proxmox.Plan>(p, JsonOptionen))),
+                    "proxmox" => new { adresse = await Proxmox.Anlegen(JsonSerializer.Deserialize<Proxmox.Plan>(p, JsonOptionen), Log, Schritt) },
                     "oeffnen" => Oeffnen(p?["url"]?.GetValue<string>()),
                     "protokoll" => Oeffnen(Protokoll.Datei),
                     "beenden" => Beenden(),
@@ -220,7 +220,7 @@ namespace RalvaTec
 
         async System.Threading.Tasks.Task<object> Windows(JsonNode p)
         {
-            var wunsch = JsonSerializer.Deserialize<Installieren.Wunsch>(p, JO)!;
+            var wunsch = JsonSerializer.Deserialize<Installieren.Wunsch>(p, JsonOptionen)!;
             await Installieren.Ausfuehren(wunsch, Log, Schritt);
             // The configuration is reloaded from the folder just installed, falling back to the
             // default folder when none was given.
@@ -238,7 +238,7 @@ namespace RalvaTec
 
         async System.Threading.Tasks.Task<object> Linux(JsonNode p)
         {
-            var z = JsonSerializer.Deserialize<LinuxSsh.Zugang>(p, JO);
+            var z = JsonSerializer.Deserialize<LinuxSsh.Zugang>(p, JsonOptionen);
             return new { adresse = await LinuxSsh.Installieren(z, Log, Schritt) };
         }
 
@@ -280,6 +280,6 @@ namespace RalvaTec
         /// <summary>
         /// Case-insensitive matching lets the page's camelCase keys fill the PascalCase properties.
         /// </summary>
-        static readonly JsonSerializerOptions JO = new() { PropertyNameCaseInsensitive = true };
+        static readonly JsonSerializerOptions JsonOptionen = new() { PropertyNameCaseInsensitive = true };
     }
 }
