@@ -67,17 +67,17 @@ internal static class Installieren
         using (var gz = new System.IO.Compression.GZipStream(Programm.Ressource("paket.tgz"),
                    System.IO.Compression.CompressionMode.Decompress))
             await System.Formats.Tar.TarFile.ExtractToDirectoryAsync(gz, web, true);
-        var irrt = Path.Combine(web, "glxradio-server");    // falls mit führendem Ordner gepackt
+        var fuehrenderOrdner = Path.Combine(web, "glxradio-server");    // falls mit führendem Ordner gepackt
         // The files are moved up one level only when the archive had a leading folder and no
         // index.php at the top.
-        if (Directory.Exists(irrt) && !File.Exists(Path.Combine(web, "index.php")))
+        if (Directory.Exists(fuehrenderOrdner) && !File.Exists(Path.Combine(web, "index.php")))
         {
-            foreach (var f in Directory.GetFileSystemEntries(irrt))
+            foreach (var f in Directory.GetFileSystemEntries(fuehrenderOrdner))
             {
                 var ziel = Path.Combine(web, Path.GetFileName(f));
                 if (Directory.Exists(f)) Directory.Move(f, ziel); else File.Move(f, ziel, true);
             }
-            Directory.Delete(irrt, true);
+            Directory.Delete(fuehrenderOrdner, true);
         }
         log(Programm.T("Programmdateien kopiert nach ", "Program files copied to ") + web);
 
